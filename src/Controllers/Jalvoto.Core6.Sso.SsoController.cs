@@ -204,6 +204,7 @@ namespace Jalvoto.Core6.Sso.Controllers {
         /// </summary>
         [AllowAnonymous]
         [HttpGet("{appTenantId?}/.well-known/openid-configuration")]
+        [HttpGet(".well-known/openid-configuration")]
         [Produces("application/json")]
         public IActionResult GetOpenIdConfiguration(string appTenantId = null) {
             _logger.LogDebug("Demande du document de découverte OpenID Connect pour le tenant {AppTenantId}", appTenantId ?? "générique");

@@ -26,7 +26,7 @@ public static class HttpContextExtensions
     public static Uri OrigineAuthorityUri(this HttpContext context)
     {
         // With no Forwarded header, the scheme and host come from the request as received.
-        if (string.IsNullOrEmpty(context.Request.Headers[HeaderNames.Forwarded]))
+        if (string.IsNullOrEmpty(context.Request.Headers["Forwarded"]))
         {
             return GetOrigineAuthorityFromHttpRequest(context.Request);
         }
@@ -49,7 +49,7 @@ public static class HttpContextExtensions
     private static Uri GetOrigineAuthorityFromForwardedHeaders(HttpRequest request)
     {
         var originalUri = new UriBuilder(GetOrigineAuthorityFromHttpRequest(request));
-        var forwardedHeader = request.Headers[HeaderNames.Forwarded].ToString();
+        var forwardedHeader = request.Headers["Forwarded"].ToString();
         var segments = forwardedHeader.Split(';');
         // Only the first proto= and host= segments are read; parameters separated by commas rather
         // than semicolons are not split apart.
