@@ -76,17 +76,28 @@ public class OidcSignInTests(OidcFixture fixture) : IClassFixture<OidcFixture>
     }
 
     [Fact]
-    public async Task CallbackRefusesWhatItCannotTrust()
+    public async Task ProviderErrorGives400WithIt()
     {
         var denied = await _host.Client.GetAsync(await AuthorizeAsync("nobody@example.test"));
+
         Assert.Equal(HttpStatusCode.BadRequest, denied.StatusCode);
         Assert.Contains("access_denied", await denied.Content.ReadAsStringAsync());
+    }
 
+    [Fact]
+    public async Task CallbackWithoutCodeGives400()
+    {
         var noCode = await _host.Client.GetAsync("sso/oidc/callback/idp?state=abc");
+
         Assert.Equal(HttpStatusCode.BadRequest, noCode.StatusCode);
         Assert.Contains("Code d'autorisation manquant", await noCode.Content.ReadAsStringAsync());
+    }
 
+    [Fact]
+    public async Task CallbackWithoutTenantIdGives400()
+    {
         var noTenant = await _host.Client.GetAsync("sso/oidc/callback?code=abc&state=abc");
+
         Assert.Equal(HttpStatusCode.BadRequest, noTenant.StatusCode);
         Assert.Contains("AppTenantId manquant", await noTenant.Content.ReadAsStringAsync());
     }
