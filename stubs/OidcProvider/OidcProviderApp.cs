@@ -25,7 +25,7 @@ public static class OidcProviderApp
 
         app.MapGet("/.well-known/openid-configuration", (HttpRequest request) =>
         {
-            var issuer = $"{request.Scheme}://{request.Host}{request.PathBase}";
+            var issuer = Issuer(request);
             return Results.Json(new
             {
                 issuer,
@@ -61,8 +61,7 @@ public static class OidcProviderApp
                 return Results.BadRequest(new { error = "invalid_grant" });
             var accessToken = NewToken();
             accessTokens[accessToken] = grant.User;
-            var issuer = $"{request.Scheme}://{request.Host}{request.PathBase}";
-            return Results.Json(new { access_token = accessToken, token_type = "Bearer", expires_in = 3600, id_token = IdToken(issuer, grant, client["ClientSecret"]!) });
+            return Results.Json(new { access_token = accessToken, token_type = "Bearer", expires_in = 3600, id_token = IdToken(Issuer(request), grant, client["ClientSecret"]!) });
         });
 
         app.MapGet("/userinfo", (HttpRequest request) =>
@@ -77,6 +76,8 @@ public static class OidcProviderApp
 
         return app;
     }
+
+    private static string Issuer(HttpRequest request) => $"{request.Scheme}://{request.Host}{request.PathBase}";
 
     // An id token signed with the client secret (HS256), naming the user and the client.
     private static string IdToken(string issuer, Grant grant, string secret)

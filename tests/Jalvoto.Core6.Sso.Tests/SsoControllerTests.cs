@@ -41,6 +41,9 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
         return await host.Client.SendAsync(request);
     }
 
+    private static async Task<string> LocationAsync(SsoTestHost host, string url, string? hostHeader = null, string? forwarded = null) =>
+        (await SendAsync(host, url, hostHeader, forwarded)).Headers.Location!.ToString();
+
     [Fact]
     public async Task TenantsListsEveryTenantWithItsType()
     {
@@ -70,11 +73,11 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
     [Fact]
     public async Task SignInPicksTheTenantFromTheHost()
     {
-        Assert.StartsWith("https://idp.test/t1/auth?", (await SendAsync(_host, "sso/signin", "Login.Acme.test:8080")).Headers.Location!.ToString());
-        Assert.StartsWith("https://idp.test/t2/protocol/openid-connect/auth?", (await SendAsync(_host, "sso/signin", "x.beta.test")).Headers.Location!.ToString());
-        Assert.StartsWith("https://idp.test/t3/protocol/openid-connect/auth?", (await SendAsync(_host, "sso/signin", "t3.apps.test")).Headers.Location!.ToString());
+        Assert.StartsWith("https://idp.test/t1/auth?", await LocationAsync(_host, "sso/signin", "Login.Acme.test:8080"));
+        Assert.StartsWith("https://idp.test/t2/protocol/openid-connect/auth?", await LocationAsync(_host, "sso/signin", "x.beta.test"));
+        Assert.StartsWith("https://idp.test/t3/protocol/openid-connect/auth?", await LocationAsync(_host, "sso/signin", "t3.apps.test"));
         // An unknown id falls back to the host.
-        Assert.StartsWith("https://idp.test/t2/", (await SendAsync(_host, "sso/signin/nope", "x.beta.test")).Headers.Location!.ToString());
+        Assert.StartsWith("https://idp.test/t2/", await LocationAsync(_host, "sso/signin/nope", "x.beta.test"));
 
         // A disabled tenant is never picked, by host or by id, and nothing else resolves here.
         foreach (var (url, host) in new[] { ("sso/signin", "off.test"), ("sso/signin/off", "127.0.0.1") })
@@ -90,22 +93,21 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
     {
         await using (var withDefault = await SsoTestHost.StartAsync($$$"""{"Sso":{"DefaultAppTenantId":"t2","Tenants":[{{{TenantsFixture.Oidc("t1", "\"Hosts\":[\"a.test\"],")}}},{{{TenantsFixture.Oidc("t2")}}}]}}"""))
         {
-            Assert.StartsWith("https://idp.test/t1/", (await SendAsync(withDefault, "sso/signin", "a.test")).Headers.Location!.ToString());
-            Assert.StartsWith("https://idp.test/t2/", (await SendAsync(withDefault, "sso/signin", "other.test")).Headers.Location!.ToString());
+            Assert.StartsWith("https://idp.test/t1/", await LocationAsync(withDefault, "sso/signin", "a.test"));
+            Assert.StartsWith("https://idp.test/t2/", await LocationAsync(withDefault, "sso/signin", "other.test"));
             Assert.Equal("t2", (await withDefault.GetJsonAsync("sso/tenants"))["defaultAppTenantId"]!.ToString());
         }
         await using (var single = await SsoTestHost.StartAsync($$$"""{"Sso":{"Tenants":[{{{TenantsFixture.Oidc("off", "\"Enabled\":false,")}}},{{{TenantsFixture.Oidc("t1")}}}]}}"""))
         {
-            Assert.StartsWith("https://idp.test/t1/", (await SendAsync(single, "sso/signin", "other.test")).Headers.Location!.ToString());
+            Assert.StartsWith("https://idp.test/t1/", await LocationAsync(single, "sso/signin", "other.test"));
         }
     }
 
     [Fact]
     public async Task ForwardedHeaderSetsTheOriginAuthority()
     {
-        var signIn = await SendAsync(_host, "sso/signin", forwarded: "proto=https;host=sso.beta.test:8443");
+        var location = await LocationAsync(_host, "sso/signin", forwarded: "proto=https;host=sso.beta.test:8443");
 
-        var location = signIn.Headers.Location!.ToString();
         Assert.StartsWith("https://idp.test/t2/", location);
         Assert.Equal("https://sso.beta.test:8443/sso/oidc/callback/t2", QueryHelpers.ParseQuery(new Uri(location).Query)["redirect_uri"]);
     }
