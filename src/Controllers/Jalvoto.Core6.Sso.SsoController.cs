@@ -212,13 +212,15 @@ namespace Jalvoto.Core6.Sso.Controllers {
                 Uri baseUri = HttpContext.OrigineAuthorityUri();
                 // Strips the suffix and the tenant segment to recover the controller base. For
                 // example, "/app/sso/t1/.well-known/openid-configuration" with id "t1" becomes
-                // "/app/sso". Replace removes every occurrence of "/t1", so a base path that
-                // contains it is cut too.
-                string basePath = (Request.Path.Value ?? string.Empty).Replace("/.well-known/openid-configuration", "").Replace("/" + appTenantId, "").TrimEnd('/');
+                // "/app/sso". Only the last segment is taken as the tenant.
+                string basePath = (Request.Path.Value ?? string.Empty).Replace("/.well-known/openid-configuration", "").TrimEnd('/');
+                if (appTenantId != null && basePath.EndsWith("/" + appTenantId, StringComparison.OrdinalIgnoreCase)) {
+                    basePath = basePath[..^(appTenantId.Length + 1)];
+                }
                 baseUri = baseUri.AppendPath(basePath);
                 // With a tenant id, each endpoint gets the id as its last segment, e.g.
-                // "login/t1".
-                string loginPath = appTenantId != null ? "login/" + appTenantId : "login";
+                // "signin/t1".
+                string loginPath = appTenantId != null ? "signin/" + appTenantId : "signin";
                 string callbackPath = appTenantId != null ? "oidc/callback/" + appTenantId : "oidc/callback";
                 string logoutPath = appTenantId != null ? "logout/" + appTenantId : "logout";
                 var discovery = new {

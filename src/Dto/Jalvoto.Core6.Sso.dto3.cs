@@ -66,6 +66,14 @@ namespace Jalvoto.Core6.Sso.Dto {
             set;
         }
 
+        /// <summary>
+        /// The returnUrl given at sign-in, kept with the state; null when none was given.
+        /// </summary>
+        public string ReturnUrl {
+            get;
+            set;
+        }
+
         public Dictionary<string, string> AdditionalClaims {
             get;
             set;

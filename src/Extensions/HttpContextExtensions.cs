@@ -1,6 +1,9 @@
 using System.Linq;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
 
 namespace Jalvoto.Core6.Sso.Extensions;
@@ -25,13 +28,24 @@ public static class HttpContextExtensions
     /// <returns>L'URI d'origine.</returns>
     public static Uri OrigineAuthorityUri(this HttpContext context)
     {
-        // With no Forwarded header, the scheme and host come from the request as received.
-        if (string.IsNullOrEmpty(context.Request.Headers["Forwarded"]))
+        // With no Forwarded header, or one that did not come from a proxy the host trusts, the
+        // scheme and host come from the request as received.
+        if (string.IsNullOrEmpty(context.Request.Headers["Forwarded"]) || !IsKnownProxy(context))
         {
             return GetOrigineAuthorityFromHttpRequest(context.Request);
         }
 
         return GetOrigineAuthorityFromForwardedHeaders(context.Request);
+    }
+
+    // Méthode privée : l'appelant direct est-il un proxy connu de l'hôte (KnownProxies et
+    // KnownIPNetworks de ForwardedHeadersOptions, le loopback par défaut) ?
+    private static bool IsKnownProxy(HttpContext context)
+    {
+        var address = context.Connection.RemoteIpAddress;
+        address = address?.IsIPv4MappedToIPv6 == true ? address.MapToIPv4() : address;
+        var proxies = context.RequestServices.GetRequiredService<IOptions<ForwardedHeadersOptions>>().Value;
+        return address != null && (proxies.KnownProxies.Contains(address) || proxies.KnownIPNetworks.Any(network => network.Contains(address)));
     }
 
     // Méthode privée pour construire l'URI d'origine à partir des propriétés standard de la requête.
@@ -48,11 +62,13 @@ public static class HttpContextExtensions
     // Ces valeurs écrasent celles provenant de la requête HTTP si elles existent.
     private static Uri GetOrigineAuthorityFromForwardedHeaders(HttpRequest request)
     {
-        var originalUri = new UriBuilder(GetOrigineAuthorityFromHttpRequest(request));
+        var requestAuthority = GetOrigineAuthorityFromHttpRequest(request);
+        // A default port stays implicit, so a proto= without host= gets that scheme's default port.
+        var originalUri = new UriBuilder(requestAuthority) { Port = requestAuthority.IsDefaultPort ? -1 : requestAuthority.Port };
         var forwardedHeader = request.Headers["Forwarded"].ToString();
-        var segments = forwardedHeader.Split(';');
-        // Only the first proto= and host= segments are read; parameters separated by commas rather
-        // than semicolons are not split apart.
+        // Only the first element (before any comma), added by the proxy nearest the client, is
+        // read, and in it the first proto= and host= parameters.
+        var segments = forwardedHeader.Split(',')[0].Split(';');
         var protoSegment = segments.FirstOrDefault(segment => segment.Trim().StartsWith("proto=", StringComparison.OrdinalIgnoreCase));
         var hostSegment = segments.FirstOrDefault(segment => segment.Trim().StartsWith("host=", StringComparison.OrdinalIgnoreCase));
         if (protoSegment != null)
@@ -62,9 +78,9 @@ public static class HttpContextExtensions
 
         if (hostSegment != null)
         {
-            // "host=example.org:8443" sets port 8443; with no port given, -1 makes UriBuilder use
-            // the scheme's default port.
-            var hostParams = hostSegment.Split('=')[1].Split(':');
+            // "host=example.org:8443", or quoted as RFC 7239 asks, sets port 8443; with no port
+            // given, -1 makes UriBuilder use the scheme's default port.
+            var hostParams = hostSegment.Split('=')[1].Trim('"').Split(':');
             originalUri.Host = hostParams[0];
             if (hostParams.Length > 1)
             {

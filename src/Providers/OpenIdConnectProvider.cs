@@ -152,12 +152,13 @@ public class OpenIdConnectProvider : ISsoProvider
         // Obtenir les informations utilisateur depuis l'endpoint userinfo
         var userInfo = await GetUserInfoAsync(tokenResponse.AccessToken!, cancellationToken);
         
-        // Ajouter le AppTenantId, SsoType et les tokens à userInfo
+        // Ajouter le AppTenantId, SsoType, les tokens et le returnUrl à userInfo
         userInfo.AppTenantId = _appTenantId;
         userInfo.SsoType = SsoType;
         userInfo.AccessToken = tokenResponse.AccessToken;
         userInfo.IdToken = tokenResponse.IdToken;
         userInfo.RefreshToken = tokenResponse.RefreshToken;
+        userInfo.ReturnUrl = stateData.ReturnUrl;
         // ExpiresIn defaults to 0 when the provider omits it; TokenExpiresAt then stays unset.
         if(tokenResponse.ExpiresIn > 0)
             userInfo.TokenExpiresAt = DateTime.UtcNow.AddSeconds(tokenResponse.ExpiresIn);

@@ -226,10 +226,10 @@ internal static class SsoOptionsBuilder
             Hosts = new List<string>(tenantConfig.Hosts),
             Metadata = new Dictionary<string, string>(tenantConfig.Metadata)
             {
-                // Ajouter métadonnées utiles pour diagnostic
-                { "Provider", "AzureEntraId" },
-                { "AzureTenantId", azureConfig.TenantId },
-                { "AzureInstance", azureConfig.Instance.ToString() }
+                // Ajouter métadonnées utiles pour diagnostic (elles remplacent les clés configurées du même nom)
+                ["Provider"] = "AzureEntraId",
+                ["AzureTenantId"] = azureConfig.TenantId,
+                ["AzureInstance"] = azureConfig.Instance.ToString()
             },
 
             // Spécifique OpenID Connect

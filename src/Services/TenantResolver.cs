@@ -166,10 +166,10 @@ public class TenantResolver(IOptions<SsoOptions> options, ILogger<TenantResolver
         // Correspondance par wildcard
         if (normalizedTenantHost.StartsWith("*."))
         {
-          // "*.example.com" becomes "example.com". The suffix test then accepts "shop.example.com"
-          // and also the bare "example.com".
+          // "*.example.com" becomes "example.com". The suffix test, on whole labels, then accepts
+          // "shop.example.com" and also the bare "example.com", but not "myexample.com".
           string wildcardDomain = normalizedTenantHost[2..]; // Enlever "*."
-          if (normalizedHost.EndsWith(wildcardDomain, StringComparison.OrdinalIgnoreCase))
+          if (("." + normalizedHost).EndsWith("." + wildcardDomain, StringComparison.OrdinalIgnoreCase))
           {
             _logger.LogDebug("Mapping wildcard trouvé : {Host} → {AppTenantId}", normalizedHost, tenant.AppTenantId);
             return tenant;

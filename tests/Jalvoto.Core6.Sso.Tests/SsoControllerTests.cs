@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Jalvoto.Core6.Sso.Tests;
 
@@ -79,8 +81,9 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
         // An unknown id falls back to the host.
         Assert.StartsWith("https://idp.test/t2/", await LocationAsync(_host, "sso/signin/nope", "x.beta.test"));
 
-        // A disabled tenant is never picked, by host or by id, and nothing else resolves here.
-        foreach (var (url, host) in new[] { ("sso/signin", "off.test"), ("sso/signin/off", "127.0.0.1") })
+        // A disabled tenant is never picked, by host or by id, a wildcard takes whole labels only,
+        // and nothing else resolves here.
+        foreach (var (url, host) in new[] { ("sso/signin", "off.test"), ("sso/signin/off", "127.0.0.1"), ("sso/signin", "xbeta.test") })
         {
             var refused = await SendAsync(_host, url, host);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
@@ -109,8 +112,21 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
         var location = await LocationAsync(_host, "sso/signin", forwarded: "proto=https;host=sso.beta.test:8443");
 
         Assert.StartsWith("https://idp.test/t2/", location);
-        Assert.Equal("https://sso.beta.test:8443/sso/oidc/callback/t2", QueryHelpers.ParseQuery(new Uri(location).Query)["redirect_uri"]);
+        Assert.Equal("https://sso.beta.test:8443/sso/oidc/callback/t2", RedirectUri(location));
+
+        // Two proxies: the first element is read. A proto= alone brings its scheme's default port,
+        // and a quoted host keeps its port.
+        Assert.Equal("https://sso.beta.test/sso/oidc/callback/t2", RedirectUri(await LocationAsync(_host, "sso/signin", forwarded: "for=192.0.2.1;proto=https;host=sso.beta.test, for=10.0.0.1;proto=http;host=proxy.test")));
+        Assert.Equal("https://x.beta.test/sso/oidc/callback/t2", RedirectUri(await LocationAsync(_host, "sso/signin", "x.beta.test", "proto=https")));
+        Assert.Equal("https://sso.beta.test:8443/sso/oidc/callback/t2", RedirectUri(await LocationAsync(_host, "sso/signin", forwarded: "proto=https;host=\"sso.beta.test:8443\"")));
+
+        // From a caller that is not a known proxy, the header is ignored.
+        await using var noProxy = await SsoTestHost.StartAsync($$$"""{"Sso":{"Tenants":[{{{TenantsFixture.Oidc("t1")}}}]}}""",
+            services: s => s.Configure<ForwardedHeadersOptions>(o => { o.KnownProxies.Clear(); o.KnownIPNetworks.Clear(); }));
+        Assert.Equal(noProxy.BaseUrl + "/sso/oidc/callback/t1", RedirectUri(await LocationAsync(noProxy, "sso/signin", forwarded: "proto=https;host=sso.beta.test")));
     }
+
+    private static string RedirectUri(string location) => QueryHelpers.ParseQuery(new Uri(location).Query)["redirect_uri"]!;
 
     [Fact]
     public async Task DiscoveryDocumentDescribesThisService()
@@ -119,10 +135,12 @@ public class SsoControllerTests(TenantsFixture fixture) : IClassFixture<TenantsF
         var generic = await _host.GetJsonAsync("sso/.well-known/openid-configuration");
 
         var sso = _host.BaseUrl + "/sso";
-        Assert.Equal((sso, sso + "/login/t1", sso + "/logout/t1", sso + "/oidc/callback/t1"),
+        Assert.Equal((sso, sso + "/signin/t1", sso + "/logout/t1", sso + "/oidc/callback/t1"),
             (tenant["issuer"]!.ToString(), tenant["authorization_endpoint"]!.ToString(), tenant["end_session_endpoint"]!.ToString(), tenant["redirect_uris"]![0]!.ToString()));
-        Assert.Equal((sso, sso + "/login", sso + "/logout", sso + "/oidc/callback"),
+        Assert.Equal((sso, sso + "/signin", sso + "/logout", sso + "/oidc/callback"),
             (generic["issuer"]!.ToString(), generic["authorization_endpoint"]!.ToString(), generic["end_session_endpoint"]!.ToString(), generic["redirect_uris"]![0]!.ToString()));
+        // The advertised sign-in endpoint leads to the tenant's provider.
+        Assert.StartsWith("https://idp.test/t1/auth?", await LocationAsync(_host, tenant["authorization_endpoint"]!.ToString()));
     }
 
     [Fact]

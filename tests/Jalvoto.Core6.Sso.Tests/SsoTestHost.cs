@@ -26,7 +26,7 @@ public sealed class SsoTestHost : IAsyncDisposable
     public static IConfiguration Json(string json) =>
         new ConfigurationBuilder().AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(json))).Build();
 
-    public static async Task<SsoTestHost> StartAsync(string json, int port = 0)
+    public static async Task<SsoTestHost> StartAsync(string json, int port = 0, Action<IServiceCollection>? services = null)
     {
         var host = new SsoTestHost();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ["--urls", $"http://127.0.0.1:{port}"] });
@@ -34,6 +34,7 @@ public sealed class SsoTestHost : IAsyncDisposable
         builder.Configuration.AddConfiguration(Json(json));
         builder.Services.AddSsoServices(sp => host.Auth, builder.Configuration);
         builder.Services.AddControllers().AddSsoControllers();
+        services?.Invoke(builder.Services);
         host._app = builder.Build();
         host._app.MapControllers();
         await host._app.StartAsync();
