@@ -33,7 +33,5 @@ namespace Jalvoto.Core6.Sso.Dto {
             get;
             set;
         }
-
-        public SsoTenantConfigDto() { }
     }
 }

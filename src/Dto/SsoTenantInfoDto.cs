@@ -22,7 +22,5 @@ namespace Jalvoto.Core6.Sso.Dto {
             get;
             set;
         }
-
-        public SsoTenantInfoDto() { }
     }
 }

@@ -21,7 +21,5 @@ namespace Jalvoto.Core6.Sso.Dto {
             get;
             set;
         }
-
-        public SsoTenantsDto() { }
     }
 }

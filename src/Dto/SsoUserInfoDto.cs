@@ -61,7 +61,7 @@ namespace Jalvoto.Core6.Sso.Dto {
         /// <summary>
         /// Null when no expiry is known.
         /// </summary>
-        public Nullable<DateTime> TokenExpiresAt {
+        public DateTime? TokenExpiresAt {
             get;
             set;
         }
@@ -87,7 +87,5 @@ namespace Jalvoto.Core6.Sso.Dto {
             get;
             set;
         }
-
-        public SsoUserInfoDto() { }
     }
 }
