@@ -361,8 +361,8 @@ public class OpenIdConnectProvider : ISsoProvider
 
     private string GetBaseUrl()
     {
-        var request = _httpContextAccessor.HttpContext;
-        if (request == null)
+        var httpContext = _httpContextAccessor.HttpContext;
+        if (httpContext == null)
         {
             _logger.LogWarning("HttpContext non disponible pour générer l'URL de base");
             return "https://localhost";
@@ -371,19 +371,19 @@ public class OpenIdConnectProvider : ISsoProvider
         string url = string.Empty;
         // Keeps the path before the first "/sso/" segment, so "/app/sso/oidc/logout" gives "/app";
         // with no such segment only the authority is used.
-        var part = (request.Request.Path.Value ?? string.Empty).Split("/sso/");
+        var part = (httpContext.Request.Path.Value ?? string.Empty).Split("/sso/");
         if (part.Length > 1)
         {
             url = part[0];
         }
 
-        return request.OrigineAuthorityUri().AppendPath(url).ToString().TrimEnd('/');
+        return httpContext.OrigineAuthorityUri().AppendPath(url).ToString().TrimEnd('/');
     }
 
     private string GetCallbackUrl()
     {
-        var request = _httpContextAccessor.HttpContext;
-        if (request == null)
+        var httpContext = _httpContextAccessor.HttpContext;
+        if (httpContext == null)
         {
             _logger.LogWarning("HttpContext non disponible pour générer l'URL de callback");
             return "https://localhost";
@@ -391,7 +391,7 @@ public class OpenIdConnectProvider : ISsoProvider
         
         // The callback path carries the tenant id, so each tenant's callback lands on its own URL
         // under the PathBase.
-        return request.GetBaseUri().AppendPath($"/sso/oidc/callback/{_appTenantId}").ToString();
+        return httpContext.GetBaseUri().AppendPath($"/sso/oidc/callback/{_appTenantId}").ToString();
         
     }
 

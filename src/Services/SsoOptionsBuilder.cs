@@ -207,7 +207,7 @@ internal static class SsoOptionsBuilder
         var tokenEndpoint = $"{instanceUrl}/{azureConfig.TenantId}/oauth2/v2.0/token";
         // The user-info address is the same for every cloud instance and does not depend on
         // Instance or TenantId.
-        var userInfoEndpoint = $"https://graph.microsoft.com/oidc/userinfo";
+        var userInfoEndpoint = "https://graph.microsoft.com/oidc/userinfo";
         var endSessionEndpoint = $"{instanceUrl}/{azureConfig.TenantId}/oauth2/v2.0/logout";
 
         logger.LogInformation(

@@ -33,7 +33,7 @@ public class TenantResolver(IOptions<SsoOptions> options, ILogger<TenantResolver
           {
             AppTenantId = t.AppTenantId,
             DisplayName = t.DisplayName,
-            SsoType = GetSsoTypeName(t),
+            SsoType = GetSsoType(t),
             Enabled = t.Enabled
           })
           .ToList()
@@ -231,7 +231,7 @@ public class TenantResolver(IOptions<SsoOptions> options, ILogger<TenantResolver
   /// <summary>
   /// Retourne le nom du type SSO pour un tenant.
   /// </summary>
-  private ESsoType GetSsoTypeName(ITenantOptions tenantOptions)
+  private ESsoType GetSsoType(ITenantOptions tenantOptions)
   {
     // An unknown options type throws here, which makes the whole tenant listing fail.
     return tenantOptions switch
